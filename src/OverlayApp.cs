@@ -299,16 +299,16 @@ namespace TrazoDesktop
                 {
                     await Task.Delay(1200);
                     Dictionary<string, object> state = await Get("/api/jobs/" + Convert.ToString(job["id"]));
-                    string status = Convert.ToString(state["status"]);
-                    if (status == "error") throw new Exception(Convert.ToString(state["error"]));
-                    if (status == "done")
+                    string jobStatus = Convert.ToString(state["status"]);
+                    if (jobStatus == "error") throw new Exception(Convert.ToString(state["error"]));
+                    if (jobStatus == "done")
                     {
                         string text = Convert.ToString(state["text"]);
                         answer.Text = text; answerScroll.Visibility = Visibility.Visible;
                         history.Add(new Dictionary<string, string> { { "role", "assistant" }, { "text", text } });
                         // Keeps at most the last 8 history entries, dropping the oldest first.
                         if (history.Count > 8) history.RemoveAt(0);
-                        this.status.Text = "Respuesta lista · tus marcas siguen en pantalla.";
+                        status.Text = "Respuesta lista · tus marcas siguen en pantalla.";
                         break;
                     }
                     if ((DateTime.UtcNow - start).TotalSeconds > 255) throw new Exception("La consulta ha tardado demasiado.");
