@@ -105,7 +105,7 @@ namespace TrazoDesktop
                 Left = screen.Bounds.Left / scale, Top = screen.Bounds.Top / scale, Width = screen.Bounds.Width / scale, Height = screen.Bounds.Height / scale };
             ink = new InkCanvas { Background = Brush("#01000000") };
             overlay.Content = ink;
-            ink.DefaultDrawingAttributes = new System.Windows.Ink.DrawingAttributes { Color = (Color)ColorConverter.ConvertFromString("#EE5577"), Width = 3, Height = 3, FitToCurve = true, IgnorePressure = false };
+            ink.DefaultDrawingAttributes = new DrawingAttributes { Color = (Color)ColorConverter.ConvertFromString("#EE5577"), Width = 3, Height = 3, FitToCurve = true, IgnorePressure = false };
             ink.EditingModeInverted = InkCanvasEditingMode.EraseByStroke;
             // Touch input is swallowed so that only pen and mouse draw.
             ink.PreviewTouchDown += (s, e) => e.Handled = true;
